@@ -431,8 +431,8 @@ namespace IntegralAdjustPolicyService
             comm.CommandType = CommandType.StoredProcedure;
             comm.Parameters.AddWithValue("@Vip", vip);
 
-            // Sends today's date as a yyyy-MM-dd string; the endDate argument is not passed on.
-            comm.Parameters.AddWithValue("@EndDate", DateTime.Today.ToString("yyyy-MM-dd"));
+            // Sends the period's end date as a yyyy-MM-dd string, so points earned after it are not cut.
+            comm.Parameters.AddWithValue("@EndDate", endDate.ToString("yyyy-MM-dd"));
 
             SqlDataAdapter da = new SqlDataAdapter(comm);
 

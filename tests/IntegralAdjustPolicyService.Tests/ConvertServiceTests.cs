@@ -11,6 +11,7 @@ namespace IntegralAdjustPolicyService.Tests
         public void ConversionRules()
         {
             Assert.Equal(DbType.Int64, ConvertService.ConvertDbType(typeof(long)));
+            Assert.Equal(DbType.DateTime, ConvertService.ConvertDbType(typeof(DateTime)));
             Assert.Equal(DbType.String, ConvertService.ConvertDbType(typeof(string)));
             Assert.Throws<ArgumentOutOfRangeException>(() => ConvertService.ConvertDbType(typeof(Uri)));
             Assert.Equal("INT", ConvertService.ConvertToSqlType(typeof(long)));

@@ -53,6 +53,8 @@ namespace IntegralAdjustPolicyService.Tests
             Policy("P2", 0, 1000, "Basic", 2, 0);
             Member("A", "P1", 60);
             Points("A", 300, 45);
+            // Earned after the period end (30 days ago): not part of the balance that is cut.
+            Points("A", 50, 10);
             Member("B", "P2", 60);
             Points("B", 300, 45);
 

@@ -16,8 +16,7 @@ namespace Torvoza.Core
                 case "system.int16": return DbType.Int16;
                 case "system.int64": return DbType.Int64;
                 case "system.boolean": return DbType.Boolean;
-                // DateTime is mapped to DbType.String, not DbType.DateTime.
-                case "system.datetime": return DbType.String;
+                case "system.datetime": return DbType.DateTime;
                 case "system.decimal": return DbType.Decimal;
                 case "system.double": return DbType.Double;
                 case "system.int32": return DbType.Int32;
