@@ -38,46 +38,39 @@ namespace IntegralAdjustPolicyService.Tests
     {
         public static int Execute(string sql, params object[] values)
         {
-            using (SqlConnection conn = new SqlConnection(Configure.ConfigData.ConnectionString))
-            {
-                conn.Open();
-
-                return Command(conn, sql, values).ExecuteNonQuery();
-            }
+            return Run(sql, values, comm => comm.ExecuteNonQuery());
         }
 
         public static object Scalar(string sql, params object[] values)
         {
-            using (SqlConnection conn = new SqlConnection(Configure.ConfigData.ConnectionString))
-            {
-                conn.Open();
-
-                return Command(conn, sql, values).ExecuteScalar();
-            }
+            return Run(sql, values, comm => comm.ExecuteScalar());
         }
 
         public static DataTable Table(string sql, params object[] values)
         {
-            using (SqlConnection conn = new SqlConnection(Configure.ConfigData.ConnectionString))
+            return Run(sql, values, comm =>
             {
                 DataTable table = new DataTable();
-
-                new SqlDataAdapter(Command(conn, sql, values)).Fill(table);
-
+                new SqlDataAdapter(comm).Fill(table);
                 return table;
-            }
+            });
         }
 
-        static SqlCommand Command(SqlConnection conn, string sql, object[] values)
+        static T Run<T>(string sql, object[] values, Func<SqlCommand, T> execute)
         {
-            SqlCommand comm = new SqlCommand(sql, conn);
-
-            for (int i = 0; i < values.Length; i++)
+            using (SqlConnection conn = new SqlConnection(Configure.ConfigData.ConnectionString))
             {
-                comm.Parameters.AddWithValue("@p" + i, values[i]);
-            }
+                SqlCommand comm = new SqlCommand(sql, conn);
 
-            return comm;
+                for (int i = 0; i < values.Length; i++)
+                {
+                    comm.Parameters.AddWithValue("@p" + i, values[i]);
+                }
+
+                conn.Open();
+
+                return execute(comm);
+            }
         }
     }
 }
