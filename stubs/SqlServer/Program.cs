@@ -512,16 +512,20 @@ namespace SqlServer
             reply.Write((byte)0x81);
             reply.Write((ushort)columns);
 
+            Type[] types = new Type[columns];
+
             for (int i = 0; i < columns; i++)
             {
-                Type type = reader.GetFieldType(i);
+                types[i] = reader.GetFieldType(i);
 
                 reply.Write(0u);
                 reply.Write((ushort)0x0001);
 
-                if (type == typeof(short) || type == typeof(int) || type == typeof(long)) reply.Write(new byte[] { 0x26, IntSize(type) });
-                else if (type == typeof(decimal)) reply.Write(new byte[] { 0x6A, 17, 38, scales[i] });
-                else if (type == typeof(DateTime)) reply.Write(new byte[] { 0x6F, 8 });
+                byte tdsType = TdsType(types[i]);
+
+                if (tdsType == 0x26) reply.Write(new byte[] { 0x26, IntSize(types[i]) });
+                else if (tdsType == 0x6A) reply.Write(new byte[] { 0x6A, 17, 38, scales[i] });
+                else if (tdsType == 0x6F) reply.Write(new byte[] { 0x6F, 8 });
                 else
                 {
                     reply.Write((byte)0xE7);
@@ -539,11 +543,23 @@ namespace SqlServer
 
                 for (int i = 0; i < columns; i++)
                 {
-                    WriteValue(reply, reader.GetFieldType(i), row[i], scales[i], longText[i]);
+                    WriteValue(reply, types[i], row[i], scales[i], longText[i]);
                 }
             }
 
             return rows.Count;
+        }
+
+        /// <summary>
+        /// The TDS type a column of this .NET type is sent as: INTN, DECIMALN, DATETIMN, else NVARCHAR.
+        /// </summary>
+        static byte TdsType(Type type)
+        {
+            if (type == typeof(short) || type == typeof(int) || type == typeof(long)) return 0x26;
+            if (type == typeof(decimal)) return 0x6A;
+            if (type == typeof(DateTime)) return 0x6F;
+
+            return 0xE7;
         }
 
         static byte IntSize(Type type)
@@ -554,14 +570,15 @@ namespace SqlServer
         static void WriteValue(BinaryWriter reply, Type type, object value, byte scale, bool longText)
         {
             bool isNull = value == null || value is DBNull;
+            byte tdsType = TdsType(type);
 
-            if (type == typeof(short) || type == typeof(int) || type == typeof(long))
+            if (tdsType == 0x26)
             {
                 reply.Write(isNull ? (byte)0 : IntSize(type));
 
                 if (!isNull) reply.Write(BitConverter.GetBytes(Convert.ToInt64(value)), 0, IntSize(type));
             }
-            else if (type == typeof(decimal))
+            else if (tdsType == 0x6A)
             {
                 if (isNull)
                 {
@@ -581,7 +598,7 @@ namespace SqlServer
                 reply.Write((byte)(number < 0 ? 0 : 1));
                 reply.Write(magnitude);
             }
-            else if (type == typeof(DateTime))
+            else if (tdsType == 0x6F)
             {
                 reply.Write(isNull ? (byte)0 : (byte)8);
 
