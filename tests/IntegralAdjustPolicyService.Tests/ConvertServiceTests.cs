@@ -14,7 +14,8 @@ namespace IntegralAdjustPolicyService.Tests
             Assert.Equal(DbType.DateTime, ConvertService.ConvertDbType(typeof(DateTime)));
             Assert.Equal(DbType.String, ConvertService.ConvertDbType(typeof(string)));
             Assert.Throws<ArgumentOutOfRangeException>(() => ConvertService.ConvertDbType(typeof(Uri)));
-            Assert.Equal("INT", ConvertService.ConvertToSqlType(typeof(long)));
+            Assert.Equal("BIGINT", ConvertService.ConvertToSqlType(typeof(long)));
+            Assert.Equal("DECIMAL(18, 4)", ConvertService.ConvertToSqlType(typeof(decimal)));
             Assert.Equal("NVARCHAR(1000)", ConvertService.ConvertToSqlType(typeof(Guid)));
 
             // Null, DBNull, blank and unconvertible values read as the type's empty value.

@@ -41,17 +41,16 @@ namespace Torvoza.Core
             switch (type.FullName.ToLower())
             {
                 case "system.int32":
-                case "system.int64":
-                    // Int64 is mapped to INT as well, so values outside the 32-bit range do not
-                    // fit.
                     return "INT";
+                case "system.int64":
+                    return "BIGINT";
                 case "system.boolean":
                     return "BIT";
                 case "system.datetime":
                     return "DATETIME";
                 case "system.decimal":
+                    return "DECIMAL(18, 4)";
                 case "system.double": 
-                    // Decimal is mapped to FLOAT, which drops exact decimal precision.
                     return "FLOAT";
                 case "system.byte[]":
                     return "Image";
