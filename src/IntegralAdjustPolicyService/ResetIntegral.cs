@@ -228,7 +228,7 @@ namespace IntegralAdjustPolicyService
                     {
                         // A global temporary table with a fresh name per call, so the procedure
                         // can fill it and this connection can read it back; concurrent runs do not
-                        // collide.
+                        // collide. It is dropped once read, so the run's connection keeps none.
                         string tempTable = "##" + Guid.NewGuid().ToString().Replace("-", "").ToUpper();
 
                         string sql = "p_GetVipAmount";
@@ -248,6 +248,10 @@ namespace IntegralAdjustPolicyService
                         comm = new SqlCommand(sql, conn);
                         comm.CommandTimeout = 600;
                         amountConsumed = ConvertService.ConvertToDecimal(comm.ExecuteScalar());
+
+                        comm = new SqlCommand("DROP TABLE [" + tempTable + "]", conn);
+                        comm.CommandTimeout = 600;
+                        comm.ExecuteNonQuery();
                     }
 
 
@@ -390,6 +394,8 @@ namespace IntegralAdjustPolicyService
 
 
                             tran.Commit();
+                            // A committed step has nothing to roll back if the next level fails.
+                            tran = null;
 
                             // The count is added only after commit, so a rolled-back step adds
                             // nothing.
