@@ -28,7 +28,7 @@ namespace IntegralAdjustPolicyService
         private void InitializeComponent()
         {
             components = new Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = Configure.ConfigData.InstallServiceName;
         }
         
         //创建线程

@@ -97,8 +97,7 @@ namespace Torvoza.Core
 
             if (!string.IsNullOrEmpty(obj.ToString())) strGuid = obj.ToString();
 
-            // An empty string reaches the Guid constructor and throws.
-            return new Guid(strGuid);
+            return strGuid.Length == 0 ? Guid.Empty : new Guid(strGuid);
         }
         #endregion
 
@@ -147,10 +146,10 @@ namespace Torvoza.Core
             string str = obj.ToString();
 
             // When start is past the end of the string, the whole string is parsed; a count that
-            // runs past the end throws.
+            // runs past the end gives 0.
             if (str.Length >= start && start >= 0)
             {
-                if (count > -1) str = str.Substring(start, count);
+                if (count > -1) str = start + count <= str.Length ? str.Substring(start, count) : "";
                 else str = str.Substring(start);
             }
 
@@ -236,7 +235,7 @@ namespace Torvoza.Core
 
             if (str.Length >= start && start >= 0)
             {
-                if (count > -1) str = str.Substring(start, count);
+                if (count > -1) str = start + count <= str.Length ? str.Substring(start, count) : "";
                 else str = str.Substring(start);
             }
 
