@@ -22,18 +22,18 @@ namespace IntegralAdjustPolicyService
             string logDir = Configure.ConfigData.LogDir;
             // LogDir must exist and have no trailing separator, since the name is joined with a
             // single backslash.
-            string lofFile = string.Format("{0}\\PS{1}.log", logDir, Date.ToString("yyyyMMdd"));
+            string logFile = string.Format("{0}\\PS{1}.log", logDir, Date.ToString("yyyyMMdd"));
 
             try
             {
-                Utils.WriteLog(lofFile, "开始执行会员积分等级策略。");
+                Utils.WriteLog(logFile, "开始执行会员积分等级策略。");
 
                 //获取连接字符串
                 string connstr = Configure.ConfigData.ConnectionString;
 
                 if (string.IsNullOrEmpty(connstr))
                 {
-                    Utils.WriteLog(lofFile, "数据库连接字符串不存在，终止操作。");
+                    Utils.WriteLog(logFile, "数据库连接字符串不存在，终止操作。");
                     // Returning here still runs finally, so the separator is written and the flag
                     // reset.
                     return;
@@ -46,7 +46,7 @@ namespace IntegralAdjustPolicyService
                 {
                     conn.Open();
 
-                    Utils.WriteLog(lofFile, "正在整理相关数据。");
+                    Utils.WriteLog(logFile, "正在整理相关数据。");
 
                     string sql = string.Empty;
 
@@ -117,26 +117,26 @@ namespace IntegralAdjustPolicyService
                         int effectCount = 0;
 
                         //修改相关资料
-                        if (ChangeData(conn, lofFile, zone, vip, vipGrade, changeDate, dtPolicy, ref effectCount))
+                        if (ChangeData(conn, logFile, zone, vip, vipGrade, changeDate, dtPolicy, ref effectCount))
                         {
-                            Utils.WriteLog(lofFile, string.Format("VIP[{0}]执行降级策略成功,影响行数为{1}条。", vip, effectCount));
+                            Utils.WriteLog(logFile, string.Format("VIP[{0}]执行降级策略成功,影响行数为{1}条。", vip, effectCount));
                         }
                         else
                         {
-                            Utils.WriteLog(lofFile, string.Format("VIP[{0}]执行降级策略发生错误,影响行数为{1}条。", vip, effectCount));
+                            Utils.WriteLog(logFile, string.Format("VIP[{0}]执行降级策略发生错误,影响行数为{1}条。", vip, effectCount));
                         }
                     }
                 }
 
-                Utils.WriteLog(lofFile, string.Format("执行会员积分等级策略完毕，耗时{0}。", DateTime.Now - begin));
+                Utils.WriteLog(logFile, string.Format("执行会员积分等级策略完毕，耗时{0}。", DateTime.Now - begin));
             }
             catch (Exception ex)
             {
-                Utils.WriteLog(lofFile, string.Format("执行会员积分等级策略失败，{0}。", ex.Message));
+                Utils.WriteLog(logFile, string.Format("执行会员积分等级策略失败，{0}。", ex.Message));
             }
             finally
             {
-                Utils.WriteLog(lofFile, "=====================================================");
+                Utils.WriteLog(logFile, "=====================================================");
                 running = false;
             }
         }
