@@ -257,12 +257,12 @@ namespace IntegralAdjustPolicyService
 
                     // Modes 0 and 1 pass on reaching the threshold; mode 2 must exceed it. Any
                     // other mode counts as not met with an amount of zero.
-                    bool b = (mode < 2 && amountConsumed >= consumedAmount) || (mode == 2 && amountConsumed > consumedAmount);
+                    bool reached = (mode < 2 && amountConsumed >= consumedAmount) || (mode == 2 && amountConsumed > consumedAmount);
 
                     // When the threshold is met, only modes 0 and 1 log a renewal; mode 2 leaves
                     // the change date unchanged, so the same window is checked again on later
                     // days.
-                    if (b)
+                    if (reached)
                     {
                         //续卡
                         if (mode < 2)
